@@ -308,10 +308,10 @@ public static class FeedSearch
         if (candidates is null) throw new ArgumentNullException(nameof(candidates));
         if (havePath is null) throw new ArgumentNullException(nameof(havePath));
         int tried = 0;
-        // Generic feeders sort after every other kind. Within a kind, distance squared keeps the
+        // Troughs sort before every other kind. Within a kind, distance squared keeps the
         // same order as distance.
         foreach (FeedCandidate candidate in candidates
-                     .OrderBy(c => c.Kind == FeederKind.Generic ? 1 : 0)
+                     .OrderBy(c => c.Kind == FeederKind.Trough ? 0 : 1)
                      .ThenBy(c => c.DistanceSquared))
         {
             if (havePath(candidate)) return candidate;
