@@ -67,7 +67,7 @@ public sealed class Plugin : BaseUnityPlugin
             BreedingActivityCapability.Register(registration);
             LivestockPens.Register(registration);
             ShepherdLocalization.Initialize(Info.Metadata, Logger);
-            husbandry = HusbandrySkill.Register();
+            husbandry = Skills.HusbandrySkill.Register();
             Husbandry = husbandry;
             NativeHusbandry.Initialize(Config, log);
             ShepherdSeasons.Initialize(Config);
@@ -171,7 +171,7 @@ public sealed class Plugin : BaseUnityPlugin
         Husbandry = null;
         husbandry?.Dispose();
         husbandry = null;
-        HusbandrySkill.ShutdownIcon();
+        Skills.HusbandrySkill.ShutdownIcon();
         registration?.Dispose();
         registration = null;
     }

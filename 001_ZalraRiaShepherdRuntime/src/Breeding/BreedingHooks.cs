@@ -257,7 +257,7 @@ public static class BreedingHooks
         c.Stars = stars;
         BirthPlan plan = BirthPlanner.Plan(input,
             c.OwnInheritance ? NativeBreeding.Inheritance(stars)
-                : new InheritanceSettings(InheritanceMode.Off, 0, 10, 0d, 0d, true), Dice);
+                : new InheritanceSettings(InheritanceMode.Vanilla, 0, 10, 0d, 0d, true), Dice);
         TraitsConsumer traits = WildbloodTraitsCapability.Current;
         c.Plan = c.OwnInheritance
             ? traits.Inherit(plan, traits.Read(mother, BreedingStore.GetTraits(stored)), input.Sire?.Traits ?? "",

@@ -24,7 +24,7 @@ namespace ZalraRia.Shepherd.Runtime.Companions
             {
                 // Harmony must exist, so nothing patches before Initialize or after Shutdown.
                 return harmony != null && Plugin.Ready
-                    && CyribexAuthority.ProductActive(Plugin.ProductGuid, out _)
+                    && CyribexAuthority.ProductActive(Plugin.Guid, out _)
                     && ShepherdSettings.Enabled.Value
                     && HusbandrySettings.Enabled.Value;
             }

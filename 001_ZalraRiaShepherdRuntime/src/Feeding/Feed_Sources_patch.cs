@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using ZalraRia.Cyribex.Crucible;
-using ZalraRia.Cyribex.Crucible.Plugin.Services;
 using HarmonyLib;
 using ZalraRia.Shepherd.Feeding;
 using ZalraRia.Shepherd.Runtime.Adopted.Husbandry;
@@ -101,14 +100,14 @@ public static class FeedSources
         var piece = container.GetComponentInParent<Piece>();
 
         var verdict = ContainerEligibility.IsFeedSource(new ContainerFacts(
-            Reserved: false,
-            Private: container.m_privacy == Container.PrivacySetting.Private,
+            isTrough: false,
+            isPrivate: container.m_privacy == Container.PrivacySetting.Private,
             // A player-built piece, and nobody's tomb.
-            PlayerBuilt: piece != null && piece.IsPlacedByPlayer() &&
+            playerBuilt: piece != null && piece.IsPlacedByPlayer() &&
                          container.GetComponentInParent<TombStone>() == null,
-            BurrowSaysFeed: BurrowSays(container),
-            Marked: zdo.GetBool("shepherd.feed"),
-            Refused: zdo.GetBool("shepherd.feed_deny")),
+            burrowFeedSource: BurrowSays(container),
+            shepherdMarked: zdo.GetBool("shepherd.feed"),
+            shepherdDenied: zdo.GetBool("shepherd.feed_deny")),
             Selection());
 
         return verdict;
@@ -117,7 +116,7 @@ public static class FeedSources
     private static ContainerSelectionMode Selection() =>
         ShepherdSettings.Selection.Value == ContainerSelection.MarkedOnly
             ? ContainerSelectionMode.MarkedOnly
-            : ContainerSelectionMode.AnyOpenContainer;
+            : ContainerSelectionMode.AllExceptDenied;
 
     /// What the capability registered under BurrowFeedSource says about this container, or null
     /// when nothing answers.
@@ -127,7 +126,7 @@ public static class FeedSources
         {
             // When no capability is registered, or it returns no delegate, the answer is null
             // rather than false. A missing integration therefore never counts as a refusal.
-            return Capabilities.TryResolve<Func<object, bool>>(
+            return Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve<Func<object, bool>>(
                        BurrowFeedSource, ContractVersion, out var query)
                    && query is not null
                 ? query(container)

@@ -441,9 +441,9 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
                 return;
             }
 
-            // Only a Consume decision feeds the animal; the requester also checks this peer owns
+            // Only an Apply decision feeds the animal; the requester also checks this peer owns
             // the view, so a duplicate or stale meal is ignored.
-            if (Requester.OnMeal(meal, IdOf(netView), netView.IsOwner(), Now) != MealDecision.Consume)
+            if (Requester.OnMeal(meal, IdOf(netView), netView.IsOwner(), Now) != MealDecision.Apply)
             {
                 return;
             }

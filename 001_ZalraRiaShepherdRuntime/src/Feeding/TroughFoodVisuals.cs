@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
 using UnityEngine;
+using ZalraRia.Shepherd.Runtime.Adopted.Husbandry;
 
 namespace ZalraRia.Shepherd.Runtime.Feeding;
 

@@ -116,7 +116,7 @@ namespace ZalraRia.Shepherd.Runtime.Integration
                 {
                     payload="";
                 }
-                if(!SeasonBreeding.TryParse(payload,ref reading))
+                if(!SeasonBreeding.TryParse(payload,out reading))
                 {
                     payload="";
                     reading=default(SeasonBreedRate);
@@ -131,7 +131,7 @@ namespace ZalraRia.Shepherd.Runtime.Integration
                 // Without the current capability receipt this deactivates the whole rate.
                 if(!SeasonBreeding.TryUnwrap(receipt.CurrentGeneration==session.Generation && facts!=null?
                     CyribexConfig.Effective(facts,"com.cyribex.shepherd",ConfigScope.Session):"",
-                    session.WorldId,session.SessionId,out payload) || !SeasonBreeding.TryParse(payload,ref reading))
+                    session.WorldId,session.SessionId,out payload) || !SeasonBreeding.TryParse(payload,out reading))
                     reading=default(SeasonBreedRate);
             }
         }

@@ -42,7 +42,7 @@ namespace ZalraRia.Shepherd.Runtime.Integration
         internal static SourceMod Source(ImportSource source) => source switch
         {
             ImportSource.AutoFeedRedux => new SourceMod("vapok.mods.AutoFeedRedux", "AutoFeedRedux"),
-            ImportSource.Husbandry => new SourceMod("com.GrindstoneSkills", "GrindstoneSkills"),
+            ImportSource.GrindstoneSkills => new SourceMod("com.GrindstoneSkills", "GrindstoneSkills"),
             _ => new SourceMod("gglasgow.elitecreaturesreborn", "Elite Creatures Reborn")
         };
 
@@ -78,12 +78,12 @@ namespace ZalraRia.Shepherd.Runtime.Integration
             {
                 if (Chainloader.PluginInfos.ContainsKey("vapok.mods.AutoFeedRedux"))
                     Notice("feeding", Source(ImportSource.AutoFeedRedux));
-                if (decision.Husbandry) Notice("feeding", Source(ImportSource.Husbandry));
+                if (decision.Husbandry) Notice("feeding", Source(ImportSource.GrindstoneSkills));
             }
             else CyribexStepAside.WithdrawModule("com.cyribex.shepherd", "feeding");
-            if (decision.Husbandry) Notice("husbandry", Source(ImportSource.Husbandry));
+            if (decision.Husbandry) Notice("husbandry", Source(ImportSource.GrindstoneSkills));
             else CyribexStepAside.WithdrawModule("com.cyribex.shepherd", "husbandry");
-            if (decision.Inheritance) Notice("inheritance", Source(ImportSource.EliteCreatures));
+            if (decision.Inheritance) Notice("inheritance", Source(ImportSource.EliteCreaturesReborn));
             else CyribexStepAside.WithdrawModule("com.cyribex.shepherd", "inheritance");
             if (decision.Containers) Notice("containers", new SourceMod("milkyteam.openkeep", "OpenKeep"));
             else CyribexStepAside.WithdrawModule("com.cyribex.shepherd", "containers");

@@ -42,7 +42,7 @@ namespace ZalraRia.Shepherd.Runtime.Pens
             // not apply instantly.
             next = Time.realtimeSinceStartupAsDouble + .5D;
             int desired = LandPenPieces.Capacity;
-            long currentGeneration = Plugin.Session.Generation;
+            long currentGeneration = Cyribex.Crucible.Plugin.Session.Generation;
             // Scale is part of the check because the registry transforms points into local space,
             // so a rescaled pen would cover a different area.
             if (lease != null && capacity == desired && generation == currentGeneration && ReferenceEquals(network, ZNet.instance) && scale == transform.lossyScale)

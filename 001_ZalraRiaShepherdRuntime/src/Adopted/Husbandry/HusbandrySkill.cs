@@ -10,7 +10,7 @@ namespace ZalraRia.Shepherd.Runtime.Adopted.Husbandry
         /// <summary>Whether the husbandry skill is active.</summary>
         public static bool Active => NativeHusbandry.Active;
 
-        public static Skills.SkillType Type => Plugin.Husbandry.Type;
+        public static global::Skills.SkillType Type => Plugin.Husbandry.Type;
 
         /// <summary>
         /// Returns 0 while Plugin.Husbandry is null.

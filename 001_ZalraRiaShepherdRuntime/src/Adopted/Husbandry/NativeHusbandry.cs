@@ -46,7 +46,7 @@ public static class NativeHusbandry
         HusbandrySettings.Initialize(configuration);
         HoneyProduction.Initialize();
         // Declares only once, so calling Initialize again adds no duplicate declaration.
-        if (Plugin.Services.StepAside.Declared(SourceId).Count == 0)
+        if (Cyribex.Crucible.Plugin.Services.StepAside.Declared(SourceId).Count == 0)
             CyribexStepAside.Declare(SourceId, "Shepherd Husbandry", new[] { new SourceMod("com.GrindstoneSkills", "GrindstoneSkills Husbandry") });
         harmony = new Harmony(HarmonyId);
         nextSourceCheck = 0f;
@@ -62,7 +62,7 @@ public static class NativeHusbandry
             // at 0, so the first Tick checks at once.
             nextSourceCheck = Time.realtimeSinceStartup + .5f;
             sourceEnabled = SourceHusbandryEnabled();
-            var decision = Plugin.Services.StepAside.Decide(SourceId, sourceEnabled ? new[] { "com.GrindstoneSkills" } : Array.Empty<string>());
+            var decision = Cyribex.Crucible.Plugin.Services.StepAside.Decide(SourceId, sourceEnabled ? new[] { "com.GrindstoneSkills" } : Array.Empty<string>());
             if (notices.ShouldShow(decision)) log?.Warning(decision.Notice);
         }
         var wanted = Active;
@@ -272,7 +272,7 @@ public static class ShepherdSettings
     public static HusbandrySetting<string> PlankRecipe;
     public static HusbandrySetting<string> StoneRecipe;
     public static HusbandrySetting<LoreDetail> Detail;
-    public static HusbandrySetting<Breeding.InheritanceMode> Inheritance;
+    public static HusbandrySetting<ZalraRia.Shepherd.Breeding.InheritanceMode> Inheritance;
     public static HusbandrySetting<bool> TamedStars;
     public static HusbandrySetting<int> MaxAboveBestParent;
     public static HusbandrySetting<int> LandPenCapacity;
@@ -322,7 +322,7 @@ public static class ShepherdSettings
 
         Detail = config.Bind("4 - Husbandry", "Lore Detail", LoreDetail.Full, "Compact gives one lore line; Full gives every available detail.", false);
 
-        Inheritance = config.Bind("6 - Breeding", "Star Inheritance", Breeding.InheritanceMode.BestParentLimited, "How a newborn's base stars are chosen when Wildblood is installed and its Tamed Stars is on. Vanilla: the mother's stars, as in the game. BestParentUniform: a random number from 0 to the stronger parent's stars. ParentMean: the parents' average, rounded up. Without Wildblood, or when that setting is off, a newborn keeps its mother's level, as the game does.");
+        Inheritance = config.Bind("6 - Breeding", "Star Inheritance", ZalraRia.Shepherd.Breeding.InheritanceMode.BestParentUniform, "How a newborn's base stars are chosen when Wildblood is installed and its Tamed Stars is on. Vanilla: the mother's stars, as in the game. BestParentUniform: a random number from 0 to the stronger parent's stars. ParentMean: the parents' average, rounded up. Without Wildblood, or when that setting is off, a newborn keeps its mother's level, as the game does.");
         // Hidden and ignored. It stays bound so an older config file still loads.
         TamedStars = config.BindHidden("6 - Breeding", "Tamed Stars", true, "Ignored. Wildblood decides creature stars. Without Wildblood, a newborn keeps its mother's level, as the game does. Kept so an older config file still loads.", false);
         MaxAboveBestParent = config.Bind("6 - Breeding", "Max Above Best Parent", 1, "Maximum bonus levels above the stronger parent.", true, new AcceptableValueRange<int>(0, 2));
