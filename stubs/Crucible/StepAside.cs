@@ -105,18 +105,17 @@ namespace ZalraRia.Cyribex.Crucible
         }
 
         /// <summary>
-        /// Records that a module steps aside for a source. A new or changed report gives one notice, taken from
+        /// Records that a module steps aside for a source. A new report gives one notice, taken from
         /// the product's translation catalog key (with the source name as {0}) when given, shown to the local player.
         /// </summary>
         public static void ReportModule(string productId, string module, SourceMod source, string catalog, string key)
         {
             if (string.IsNullOrEmpty(productId) || string.IsNullOrEmpty(module) || source == null)
                 throw new ArgumentException("Product, module and source are required.");
-            ModuleReport old = reports.FirstOrDefault(r => r.ProductId == productId && r.Module == module);
-            if (old != null && old.Source.Guid == source.Guid) return;
+            // A module may step aside for several sources at once: one report and one notice per source.
+            if (reports.Any(r => r.ProductId == productId && r.Module == module && r.Source.Guid == source.Guid)) return;
             string text = catalog != null && key != null ? CyribexTranslations.Lookup(catalog, key, source.Name) : null;
             if (string.IsNullOrEmpty(text)) text = module + " steps aside for " + source.Name + ".";
-            if (old != null) reports.Remove(old);
             reports.Add(new ModuleReport(productId, module, source, text));
             notices.Add(text);
             global::Player local = global::Player.m_localPlayer;

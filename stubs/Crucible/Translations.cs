@@ -124,6 +124,9 @@ namespace ZalraRia.Cyribex.Crucible
             if (wanted == Language && active != null) return;
             Language = wanted;
             languages.TryGetValue(wanted ?? "", out active);
+            // The game's Localization resolves the product's tokens ("$cyribex_<product>_<key>") to these texts.
+            foreach (string key in languages.Values.SelectMany(l => l.Keys).Distinct())
+                global::Localization.instance.AddWord("cyribex_" + ProductKey + "_" + key, Text(key));
         }
 
         public void Dispose()

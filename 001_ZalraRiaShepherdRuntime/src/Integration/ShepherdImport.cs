@@ -97,7 +97,10 @@ namespace ZalraRia.Shepherd.Runtime.Integration
             foreach (KeyValuePair<string, string> pair in plan.Values)
             {
                 ConfigEntryBase entry = Entry(pair.Key);
-                object value = TomlTypeConverter.ConvertToValue(pair.Value, entry.SettingType);
+                object value;
+                // An unreadable value goes on as its text, so the converter reports it as an error.
+                try { value = TomlTypeConverter.ConvertToValue(pair.Value, entry.SettingType); }
+                catch (Exception) { native[Id(entry)] = pair.Value; continue; }
                 // Values are clamped to the entry's own bounds here, so the report shows what
                 // would actually be written.
                 if (entry.Description.AcceptableValues != null) value = entry.Description.AcceptableValues.Clamp(value);
@@ -114,7 +117,7 @@ namespace ZalraRia.Shepherd.Runtime.Integration
                 rules.Add(new ConversionRule(sourceId, pair.Key, entry.SettingType.Name, "", false,
                     entry.SettingType == typeof(KeyboardShortcut)));
                 source_values.Add(new KeyValuePair<string, string>(sourceId,
-                    TomlTypeConverter.ConvertToString(pair.Value, entry.SettingType)));
+                    entry.SettingType.IsInstanceOfType(pair.Value) ? TomlTypeConverter.ConvertToString(pair.Value, entry.SettingType) : (string)pair.Value));
             }
             ConfigConverter converter = new ConfigConverter(new ConversionMapping(1, source.ToString(), 0, rules));
             PreviewDocument document = new PreviewDocument(this, plan, converter,
