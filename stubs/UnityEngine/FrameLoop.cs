@@ -61,14 +61,16 @@ namespace UnityEngine
         public static void Reset()
         {
             // OnDestroy handlers may create objects; a few rounds catch those, the rest are dropped.
+            // Hierarchies marked DontDestroyOnLoad stay, as they outlive a scene in Unity.
             for (int round = 0; round < 4 && Object.Live.Count > 0; round++)
             {
                 foreach (var o in Object.Live.Values.ToList())
-                    if (o is GameObject go && Object.Alive(go) && go.transform.parent == null) Object.DestroyImmediate(go);
-                foreach (var o in Object.Live.Values.ToList()) Object.DestroyImmediate(o);
+                    if (o is GameObject go && Object.Alive(go) && go.transform.parent == null && !Object.IsKept(go)) Object.DestroyImmediate(go);
+                foreach (var o in Object.Live.Values.ToList()) if (!Object.IsKept(o)) Object.DestroyImmediate(o);
             }
-            foreach (var o in Object.Live.Values.ToList()) o.MarkDestroyed();
-            MonoBehaviour.All.Clear();
+            foreach (var o in Object.Live.Values.ToList()) if (!Object.IsKept(o)) o.MarkDestroyed();
+            MonoBehaviour.All.RemoveAll(b => !Object.IsKept(b));
+            Object.Kept.RemoveWhere(go => !Object.Alive(go));
             s_scheduled.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;

@@ -85,7 +85,27 @@ namespace UnityEngine
             lock (Live) Live.Remove(m_instanceId);
         }
 
-        public static void DontDestroyOnLoad(Object target) { }
+        // Hierarchies that survive FrameLoop.Reset, as Unity keeps them across scene loads.
+        internal static readonly HashSet<GameObject> Kept = new HashSet<GameObject>();
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (Alive(go)) Kept.Add(Root(go));
+        }
+
+        private static GameObject Root(GameObject go)
+        {
+            Transform t = go.transform;
+            while (t.parent != null) t = t.parent;
+            return t.gameObject;
+        }
+
+        internal static bool IsKept(Object o)
+        {
+            GameObject go = o as GameObject ?? (o as Component)?.gameObject;
+            return Alive(go) && Kept.Contains(Root(go));
+        }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
             => Find<T>(false).ToArray();
