@@ -47,6 +47,8 @@ public sealed class HostWorld
         new GameObject("_EnvMan").AddComponent<EnvMan>();
         new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         new GameObject("_InventoryGui").AddComponent<InventoryGui>();
+        // The inventory window carries the grid an opened container fills.
+        InventoryGui.instance.m_containerGrid = new GameObject("_ContainerGrid", typeof(RectTransform)).AddComponent<InventoryGrid>();
 
         ItemDrop wood = Item("Wood"), stone = Item("Stone"), resin = Item("Resin"), scraps = Item("LeatherScraps");
         ItemDrop raspberry = Item("Raspberry", ItemDrop.ItemData.ItemType.Consumable);

@@ -124,6 +124,11 @@ namespace ZalraRia.Cyribex.Crucible
             if (wanted == Language && active != null) return;
             Language = wanted;
             languages.TryGetValue(wanted ?? "", out active);
+            // The game's own texts: "$cyribex_<product>_<key>" tokens name this catalog's words, English underneath.
+            languages.TryGetValue(CyribexLanguages.English, out var english);
+            foreach (var texts in new[] { english, active })
+                if (texts != null)
+                    foreach (var pair in texts) Localization.instance.AddWord("cyribex_" + ProductKey + "_" + pair.Key, pair.Value);
         }
 
         public void Dispose()

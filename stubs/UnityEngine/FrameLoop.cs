@@ -57,7 +57,7 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(deltaTime);
         }
 
-        // Destroys every live object and sets Time back to zero.
+        // Destroys every live object and sets Time back to zero; real time since startup runs on, as in a process.
         public static void Reset()
         {
             // OnDestroy handlers may create objects; a few rounds catch those, the rest are dropped.
@@ -74,7 +74,6 @@ namespace UnityEngine
             Time.deltaTime = 0f;
             Time.unscaledTime = 0f;
             Time.frameCount = 0;
-            Time.realtimeSinceStartupAsDouble = 0.0;
         }
 
         private static bool Runs(MonoBehaviour b)
