@@ -57,26 +57,23 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++) Step(deltaTime);
         }
 
-        // Destroys every live object and sets Time back to zero.
+        // Destroys every live object and sets Time back to zero; real time since startup runs on, as in a process.
         public static void Reset()
         {
             // OnDestroy handlers may create objects; a few rounds catch those, the rest are dropped.
-            // Hierarchies marked DontDestroyOnLoad stay, as they outlive a scene in Unity.
             for (int round = 0; round < 4 && Object.Live.Count > 0; round++)
             {
                 foreach (var o in Object.Live.Values.ToList())
-                    if (o is GameObject go && Object.Alive(go) && go.transform.parent == null && !Object.IsKept(go)) Object.DestroyImmediate(go);
-                foreach (var o in Object.Live.Values.ToList()) if (!Object.IsKept(o)) Object.DestroyImmediate(o);
+                    if (o is GameObject go && Object.Alive(go) && go.transform.parent == null) Object.DestroyImmediate(go);
+                foreach (var o in Object.Live.Values.ToList()) Object.DestroyImmediate(o);
             }
-            foreach (var o in Object.Live.Values.ToList()) if (!Object.IsKept(o)) o.MarkDestroyed();
-            MonoBehaviour.All.RemoveAll(b => !Object.IsKept(b));
-            Object.Kept.RemoveWhere(go => !Object.Alive(go));
+            foreach (var o in Object.Live.Values.ToList()) o.MarkDestroyed();
+            MonoBehaviour.All.Clear();
             s_scheduled.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
             Time.unscaledTime = 0f;
             Time.frameCount = 0;
-            Time.realtimeSinceStartupAsDouble = 0.0;
         }
 
         private static bool Runs(MonoBehaviour b)
