@@ -104,8 +104,8 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
             foreach (TroughPiece definition in TroughCatalog.Pieces)
             {
                 // Makes the second call cheap and keeps Prefabs from holding two copies under one
-                // name.
-                if (!Prefabs.ContainsKey(definition.Prefab))
+                // name; a template destroyed with its holder is built again.
+                if (!Prefabs.TryGetValue(definition.Prefab, out GameObject built) || built == null)
                 {
                     Build(scene, definition, fallbacks);
                 }

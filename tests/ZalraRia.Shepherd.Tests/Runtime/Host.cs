@@ -18,6 +18,7 @@ public sealed class Host : IDisposable
 {
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out, errors = Console.Error;
+    private static long sessions;
     public string ConfigPath { get; } = Path.Combine(Path.GetTempPath(), "shepherd-tests", Guid.NewGuid().ToString("N"));
     public HostWorld World { get; }
     public Player Player => World.Player;
@@ -28,6 +29,8 @@ public sealed class Host : IDisposable
     {
         Console.SetOut(log);
         Console.SetError(log);
+        // Each world runs under a session id of its own, as each game session does.
+        ZNet.m_localUID = ++sessions;
         World = HostWorld.Start(ConfigPath);
     }
 
