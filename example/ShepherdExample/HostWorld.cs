@@ -63,21 +63,31 @@ public sealed class HostWorld
         piggy.AddComponent<Growup>().m_grownPrefab = boar;
         Procreation procreation = boar.AddComponent<Procreation>();
         procreation.m_offspring = piggy;
+        CharacterDrop drops = boar.AddComponent<CharacterDrop>();
+        drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = scraps.gameObject });
+        drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy.gameObject });
 
         GameObject player = Prefab("Player");
         player.AddComponent<Player>();
+
+        ItemDrop honey = Item("Honey", ItemDrop.ItemData.ItemType.Consumable);
+        GameObject beehive = Prefab("Beehive");
+        beehive.AddComponent<Piece>();
+        Beehive bees = beehive.AddComponent<Beehive>();
+        bees.m_honeyItem = honey;
+        bees.m_secPerUnit = 1200f;
 
         Scene = Wake<ZNetScene>("_ZNetScene", scene => scene.m_prefabs.AddRange(new[]
         {
             Chest("piece_chest_wood"), Chest("piece_chest_barrel"), Station("piece_workbench"), Station("piece_stonecutter"),
             Gate(), Timber("wood_pole", new Vector3(0.2f, 2f, 0.2f)), Timber("wood_beam", new Vector3(2f, 0.2f, 0.2f)),
             boar, piggy, player, wood.gameObject, stone.gameObject, resin.gameObject, scraps.gameObject,
-            raspberry.gameObject, trophy.gameObject, hammer.gameObject, hide.gameObject
+            raspberry.gameObject, trophy.gameObject, hammer.gameObject, hide.gameObject, beehive, honey.gameObject
         }));
         Database = Wake<ObjectDB>("_ObjectDB", database => database.m_items.AddRange(new[]
         {
             wood.gameObject, stone.gameObject, resin.gameObject, scraps.gameObject, raspberry.gameObject,
-            trophy.gameObject, hammer.gameObject, hide.gameObject
+            trophy.gameObject, hammer.gameObject, hide.gameObject, honey.gameObject
         }));
         Player = Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         Player.SetPlayerID(1001, "Host");

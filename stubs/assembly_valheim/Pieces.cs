@@ -143,8 +143,9 @@ public class Door : MonoBehaviour
 }
 
 /// <summary>
-/// Makes honey by world time: the elapsed seconds add to the product in the ZDO, and every m_secPerUnit
-/// seconds of product become one honey (up to m_maxHoney); interacting takes the honey out as drops.
+/// Makes honey by world time: the elapsed seconds add to the product in the ZDO; product above m_secPerUnit
+/// becomes one honey per m_secPerUnit (up to m_maxHoney) and starts again from zero; interacting takes the
+/// honey out as drops.
 /// </summary>
 public class Beehive : MonoBehaviour
 {
@@ -176,9 +177,8 @@ public class Beehive : MonoBehaviour
         float product = zdo.GetFloat(ZDOVars.s_product) + elapsed;
         if (product > m_secPerUnit)
         {
-            int units = (int)(product / m_secPerUnit);
-            product -= units * m_secPerUnit;
-            IncreaseLevel(units);
+            IncreaseLevel((int)(product / m_secPerUnit));
+            product = 0f;
         }
         zdo.Set(ZDOVars.s_product, product);
     }
