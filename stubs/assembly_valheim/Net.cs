@@ -421,9 +421,11 @@ public class ZRoutedRpc
     public void Register<T, U>(string name, Action<long, T, U> f)
         => m_functions[name.GetStableHashCode()] = new RoutedMethodBase((sender, args) => f(sender, (T)args[0], (U)args[1]));
 
-    // Every peer is this process, so the handler registered here runs.
+    // Runs the handler registered here when the call is for everybody (0) or this peer; another peer's call
+    // goes to that peer, which is not in this process.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        if (targetPeerID != 0L && targetPeerID != ZDOMan.GetSessionID()) return;
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out RoutedMethodBase f)) f.Invoke(ZDOMan.GetSessionID(), parameters);
     }
 }
