@@ -63,6 +63,12 @@ public sealed class HostWorld
         piggy.AddComponent<Growup>().m_grownPrefab = boar;
         Procreation procreation = boar.AddComponent<Procreation>();
         procreation.m_offspring = piggy;
+        // Hens lay eggs that hatch into chicks.
+        ItemDrop egg = Item("ChickenEgg");
+        GameObject hen = Creature("Hen", raspberry), chick = Creature("Chick", raspberry);
+        chick.AddComponent<Growup>().m_grownPrefab = hen;
+        egg.gameObject.AddComponent<EggGrow>().m_grownPrefab = chick;
+        hen.AddComponent<Procreation>().m_offspring = egg.gameObject;
 
         GameObject player = Prefab("Player");
         player.AddComponent<Player>();
@@ -72,11 +78,13 @@ public sealed class HostWorld
             Chest("piece_chest_wood"), Chest("piece_chest_barrel"), Station("piece_workbench"), Station("piece_stonecutter"),
             Gate(), Timber("wood_pole", new Vector3(0.2f, 2f, 0.2f)), Timber("wood_beam", new Vector3(2f, 0.2f, 0.2f)),
             boar, piggy, player, wood.gameObject, stone.gameObject, resin.gameObject, scraps.gameObject,
+            hen, chick, egg.gameObject,
             raspberry.gameObject, trophy.gameObject, hammer.gameObject, hide.gameObject
         }));
         Database = Wake<ObjectDB>("_ObjectDB", database => database.m_items.AddRange(new[]
         {
             wood.gameObject, stone.gameObject, resin.gameObject, scraps.gameObject, raspberry.gameObject,
+            egg.gameObject,
             trophy.gameObject, hammer.gameObject, hide.gameObject
         }));
         Player = Object.Instantiate(player, Vector3.zero, Quaternion.identity).GetComponent<Player>();

@@ -11,14 +11,16 @@ public class BreedingTests
     // ---- helpers ----
 
     /// <summary>Two tame, fed boars side by side at x; the first one's Procreation.</summary>
-    private static Procreation Pair(Host host, float x, float duration = 10f)
+    private static Procreation Pair(Host host, float x, float duration = 10f, int motherLevel = 1, int sireLevel = 1,
+        string prefab = "Boar")
     {
         Procreation mother = null;
         foreach (float dx in new[] { 0f, 1f })
         {
-            GameObject boar = host.Spawn("Boar", new Vector3(x + dx, 0f, 0f));
+            GameObject boar = host.Spawn(prefab, new Vector3(x + dx, 0f, 0f));
             boar.GetComponent<Tameable>().Tame();
             boar.GetComponent<Tameable>().ResetFeedingTimer();
+            boar.GetComponent<Character>().SetLevel(mother == null ? motherLevel : sireLevel);
             mother ??= boar.GetComponent<Procreation>();
         }
         mother.m_pregnancyDuration = duration;
@@ -27,6 +29,22 @@ public class BreedingTests
 
     private static int Count(Host host, string prefab) =>
         SpawnSystem.GetNrOfInstances(host.World.Scene.GetPrefab(prefab), Vector3.zero, 0f, false, false);
+
+    private static Character Newborn(string prefab = "Boar_piggy") =>
+        Character.GetAllCharacters().Find(c => Utils.GetPrefabName(c.gameObject) == prefab);
+
+    /// <summary>Wildblood's traits as a stand-in provider: kept under "wb" on the creature; eggs hold "enc:" + traits,
+    /// and old ECR egg text decodes to its mask.</summary>
+    private static ProductRegistration Traits() => Offer("cyribex.creatures.traits",
+        Tuple.Create<Func<object, string>, Func<string, string, int, float, int, string>, Action<object, string>,
+            Func<string, string>, Func<string, string>>(
+            target => target is Component c ? Zdo(c).GetString("wb", "") : "",
+            (mother, sire, level, mutation, seed) => mother + "+" + sire + "@" + mutation,
+            (target, traits) => Zdo((Component)target).Set("wb", traits),
+            traits => "enc:" + traits,
+            text => text.StartsWith("enc:") ? text.Substring(4) : text.Contains(',') ? "mask" + text.Split(',')[1] : text));
+
+    private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
 
     private static int Love(Procreation parent) => parent.m_nview.GetZDO().GetInt(ZDOVars.s_lovePoints);
 
@@ -38,6 +56,7 @@ public class BreedingTests
         using var host = new Host();
         host.Husbandry(100);
         host.Setting<float>("6 - Breeding", "Breeding Speed At 100").Value = 300f;
+        host.Setting<float>("6 - Breeding", "Twins At 100").Value = 0f;
         Procreation near = Pair(host, 2f, 100f), far = Pair(host, 300f, 100f);
         near.MakePregnant();
         far.MakePregnant();
@@ -92,5 +111,137 @@ public class BreedingTests
         Assert.Equal(love, Love(parent));
         // The host publishes a readable season for its clients.
         Assert.Equal(facts.Contains("season=3"), host.Setting<string>("Seasons", "Effective Facts").Value.EndsWith(facts));
+    }
+
+    // ---- birth ----
+
+    [Theory]
+    [InlineData("ParentMean", 0f, 0f, true, 3)]
+    [InlineData("ParentMean", 0f, 0f, false, 2)]
+    [InlineData("Vanilla", 100f, 0f, true, 3)]
+    [InlineData("Vanilla", 0f, 100f, true, 3)]
+    public void OffspringLevelFollowsStarInheritance(string mode, float birthStar, float keeper, bool allow, int level)
+    {
+        using var host = new Host();
+        host.Husbandry(keeper);
+        host.Setting<ZalraRia.Shepherd.Breeding.InheritanceMode>("6 - Breeding", "Star Inheritance").Value =
+            Enum.Parse<ZalraRia.Shepherd.Breeding.InheritanceMode>(mode);
+        host.Setting<float>("6 - Breeding", "Birth Star Chance").Value = birthStar;
+        host.Setting<float>("6 - Breeding", "Better Offspring At 100").Value = 100f;
+        using ProductRegistration wildblood = Offer<Func<bool>>("cyribex.wildblood.offspring_stars", () => allow);
+        Procreation mother = Pair(host, 2f, 10f, 2, 3);
+        mother.MakePregnant();
+        Host.Run(25f);
+        // Parents 2 and 3: their mean, or the mother's 2 plus a birth or husbandry star; without Wildblood's leave the mother's.
+        Assert.Equal(level, Newborn().GetLevel());
+    }
+
+    [Fact]
+    public void BirthWaitsUntilWildbloodIsReady()
+    {
+        using var host = new Host();
+        bool ready = false;
+        using ProductRegistration wildblood = Offer<Func<bool>>("cyribex.wildblood.breeding_ready", () => ready);
+        Procreation mother = Pair(host, 2f);
+        mother.MakePregnant();
+        Host.Run(25f);
+        Assert.True(mother.IsPregnant());
+        Assert.Null(Newborn());
+        ready = true;
+        Host.Run(10f);
+        Assert.NotNull(Newborn());
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void NewbornRecordsItsLineage(bool record)
+    {
+        using var host = new Host();
+        host.Setting<bool>("6 - Breeding", "Record Lineage").Value = record;
+        Procreation mother = Pair(host, 2f);
+        mother.MakePregnant();
+        Host.Run(25f);
+        ZDO born = Zdo(Newborn()), dam = Zdo(mother);
+        if (!record)
+        {
+            Assert.Equal("", born.GetString("shepherd.mother", ""));
+            return;
+        }
+        Assert.NotEqual("", dam.GetString("shepherd.instance", ""));
+        Assert.Equal(dam.GetString("shepherd.instance", ""), born.GetString("shepherd.mother", ""));
+        Character sire = Character.GetAllCharacters().Find(c => c.transform.position.x == 3f);
+        Assert.Equal(Zdo(sire).GetString("shepherd.instance", "x"), born.GetString("shepherd.sire", ""));
+        Assert.Equal(1, born.GetInt("shepherd.gen", 0));
+        Assert.Equal(EnvMan.instance.GetDay(), born.GetInt("shepherd.born", -1));
+        Assert.Equal("Host", born.GetString("shepherd.breeder", ""));
+        Assert.Equal("Boar", born.GetString("shepherd.mother_name", ""));
+    }
+
+    [Fact]
+    public void TwinFollowsAfterTwinDelay()
+    {
+        using var host = new Host();
+        host.Husbandry(100);
+        host.Setting<float>("6 - Breeding", "Twins At 100").Value = 100f;
+        host.Setting<float>("6 - Breeding", "Twin Delay").Value = 15f;
+        Procreation mother = Pair(host, 2f, 40f);
+        mother.MakePregnant();
+        // Paced to 26.7 s: the first birth at the 30 s check, the twin 15 s later, at the 50 s check.
+        Host.Run(42f);
+        Assert.Equal(1, Count(host, "Boar_piggy"));
+        Assert.True(mother.IsPregnant());
+        Host.Run(13f);
+        Assert.Equal(2, Count(host, "Boar_piggy"));
+        Assert.False(mother.IsPregnant());
+        Assert.Contains(Character.GetAllCharacters(), c => c.GetComponent<Growup>() != null && Zdo(c).GetBool("shepherd.is_twin"));
+    }
+
+    [Fact]
+    public void NewbornGetsTraitsFromProvider()
+    {
+        using var host = new Host();
+        host.Setting<float>("6 - Breeding", "Mutation Chance").Value = 40f;
+        using ProductRegistration wildblood = Traits();
+        Procreation mother = Pair(host, 2f);
+        Zdo(mother).Set("wb", "A");
+        Zdo(Character.GetAllCharacters().Find(c => c.transform.position.x == 3f)).Set("wb", "B");
+        mother.MakePregnant();
+        Host.Run(25f);
+        Assert.Equal("A+B@40", Zdo(Newborn()).GetString("shepherd.traits", ""));
+        Assert.Equal("A+B@40", Zdo(Newborn()).GetString("wb", ""));
+    }
+
+    [Fact]
+    public void EggCarriesLineageToHatchling()
+    {
+        using var host = new Host();
+        using ProductRegistration wildblood = Traits();
+        Procreation hen = Pair(host, 2f, 10f, 1, 1, "Hen");
+        Zdo(hen).Set("wb", "A");
+        hen.MakePregnant();
+        Host.Run(25f);
+        ItemDrop egg = UnityEngine.Object.FindObjectsByType<EggGrow>(FindObjectsSortMode.None)[0].GetComponent<ItemDrop>();
+        Assert.EndsWith(";enc:A+@100", egg.m_itemData.m_customData["shepherd.egg"]);
+        Assert.Null(Newborn("Chick"));
+        Host.Run(70f);
+        ZDO chick = Zdo(Newborn("Chick"));
+        Assert.Equal(Zdo(hen).GetString("shepherd.instance", "x"), chick.GetString("shepherd.mother", ""));
+        Assert.Equal(1, chick.GetInt("shepherd.gen", 0));
+        Assert.Equal("A+@100", chick.GetString("shepherd.traits", ""));
+    }
+
+    [Fact]
+    public void OldEcrEggImportedOnceOnHatching()
+    {
+        using var host = new Host();
+        using ProductRegistration wildblood = Traits();
+        ItemDrop egg = host.Spawn("ChickenEgg", new Vector3(2f, 0f, 0f)).GetComponent<ItemDrop>();
+        egg.m_itemData.m_customData["ecr_egg"] = "1,5,2";
+        egg.Save();
+        Host.Run(6f);
+        Assert.Equal("1", egg.m_itemData.m_customData["shepherd.imported.ecr_egg"]);
+        Host.Run(70f);
+        Assert.Equal("mask5", Zdo(Newborn("Chick")).GetString("shepherd.traits", ""));
     }
 }
