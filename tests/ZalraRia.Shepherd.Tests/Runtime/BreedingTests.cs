@@ -244,4 +244,35 @@ public class BreedingTests
         Host.Run(70f);
         Assert.Equal("mask5", Zdo(Newborn("Chick")).GetString("shepherd.traits", ""));
     }
+
+    // ---- growth ----
+
+    [Theory]
+    [InlineData("Boar_piggy", "Boar")]
+    [InlineData("ChickenEgg", "Chick")]
+    public void KeeperLevelSpeedsGrowth(string young, string grown)
+    {
+        using var host = new Host();
+        host.Husbandry(100);
+        host.Setting<float>("6 - Breeding", "Growth Speed At 100").Value = 300f;
+        foreach (float x in new[] { 2f, 300f })
+            host.Spawn(young, new Vector3(x, 0f, 0f)).GetComponent<Tameable>()?.Tame();
+        // 60 s at four times the pace, beside the keeper only (an egg's clock starts at its first check).
+        Host.Run(27f);
+        Assert.Equal(1, Count(host, young));
+        Assert.Equal(2f, Character.GetAllCharacters().Find(c => Utils.GetPrefabName(c.gameObject) == grown).transform.position.x);
+    }
+
+    [Theory]
+    [InlineData(true, 0)]
+    [InlineData(false, 1)]
+    public void InstantGrowthCheat(bool cheats, int left)
+    {
+        using var host = new Host();
+        CyribexMischief.WorldAllowsCheats = cheats;
+        host.Setting<bool>("12 - Cheats", "Instant Growth").Value = true;
+        host.Spawn("Boar_piggy", new Vector3(2f, 0f, 0f)).GetComponent<Tameable>().Tame();
+        Host.Run(6f);
+        Assert.Equal(left, Count(host, "Boar_piggy"));
+    }
 }
