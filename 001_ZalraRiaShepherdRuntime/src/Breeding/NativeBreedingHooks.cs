@@ -88,10 +88,10 @@ namespace ZalraRia.Shepherd.Runtime.Breeding
 
         public static bool Holds(Procreation parent)
         {
-            // Births are held only under a strict, capped herd and only for a pregnant parent that
-            // is already due. Unlimited always lets the birth through.
+            // Births are held only under a strict, capped herd and only for a pregnant parent; not
+            // yet paced here, so due or not, the birth waits. Unlimited always lets the birth through.
             if (!NativeBreeding.HerdOn || !ShepherdSettings.StrictHerd.Value || Unlimited ||
-                !parent.IsPregnant() || !parent.IsDue())
+                !parent.IsPregnant())
                 return false;
             float level = NativeHusbandry.Active ? Keeper.BestLevel(parent.transform.position) : 0f;
             bool hold = HerdLimit.HoldsBirth(Evaluate(parent, level, true), true, true);

@@ -10,12 +10,12 @@ public class BreedingTests
 {
     // ---- helpers ----
 
-    /// <summary>Two tame, fed boars side by side at x; the first one's Procreation.</summary>
+    /// <summary>Tame, fed boars (two unless told) a metre apart from x on; the first one's Procreation.</summary>
     private static Procreation Pair(Host host, float x, float duration = 10f, int motherLevel = 1, int sireLevel = 1,
-        string prefab = "Boar")
+        string prefab = "Boar", int count = 2)
     {
         Procreation mother = null;
-        foreach (float dx in new[] { 0f, 1f })
+        for (int dx = 0; dx < count; dx++)
         {
             GameObject boar = host.Spawn(prefab, new Vector3(x + dx, 0f, 0f));
             boar.GetComponent<Tameable>().Tame();
@@ -274,5 +274,95 @@ public class BreedingTests
         host.Spawn("Boar_piggy", new Vector3(2f, 0f, 0f)).GetComponent<Tameable>().Tame();
         Host.Run(6f);
         Assert.Equal(left, Count(host, "Boar_piggy"));
+    }
+
+    // ---- herd limits ----
+
+    [Theory]
+    [InlineData(0f, false, 0)]
+    [InlineData(100f, false, 2)]
+    [InlineData(0f, true, 2)]
+    public void CrowdedHerdStopsBreeding(float keeper, bool unlimited, int love)
+    {
+        using var host = new Host();
+        host.Husbandry(keeper);
+        CyribexMischief.WorldAllowsCheats = true;
+        host.Setting<bool>("12 - Cheats", "Unlimited Herd").Value = unlimited;
+        Procreation parent = Pair(host, 2f, count: 5);
+        parent.m_pregnancyChance = 0f;
+        Host.Run(25f);
+        // Five boars over the game's limit of four: room only from the keeper's Herd Size (4 at 100) or the cheat.
+        Assert.Equal(love, Love(parent));
+    }
+
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public void StrictHerdLimitDelaysDueBirth(bool strict, bool waits)
+    {
+        using var host = new Host();
+        host.Setting<bool>("7 - Herd", "Strict Herd Limit").Value = strict;
+        host.Setting<float>("7 - Herd", "Herd Size At 100").Value = 0f;
+        Procreation mother = Pair(host, 2f, count: 5);
+        host.Husbandry(50);
+        mother.MakePregnant();
+        // Paced to 8 s, the birth is due at the 10 s check while five boars crowd a limit of four.
+        Host.Run(25f);
+        Assert.Equal(waits, mother.IsPregnant());
+        Assert.Equal(waits ? 0 : 1, Count(host, "Boar_piggy"));
+    }
+
+    /// <summary>A pen registered through Shepherd's pens capability, as a ship or pen add-on does; x from -5 to 5.</summary>
+    private static GameObject Pen(int capacity, float speed = 0f)
+    {
+        var ship = new GameObject("Karve");
+        ship.AddComponent<Rigidbody>().linearVelocity = new Vector3(speed, 0f, 0f);
+        ship.AddComponent<Ship>();
+        ZNetView view = ship.AddComponent<ZNetView>();
+        Assert.True(ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve("cyribex.livestock.pens", new Version(1, 0),
+            out Tuple<Func<ZNetView, Bounds, int, IDisposable>, Func<Vector3, Tuple<ZNetView, int, bool>>> pens));
+        pens.Item1(view, new Bounds(Vector3.zero, new Vector3(10f, 4f, 10f)), capacity);
+        return ship;
+    }
+
+    [Theory]
+    [InlineData(true, 2)]
+    [InlineData(false, 0)]
+    public void PenModeCountsThePenAgainstItsCapacity(bool penMode, int love)
+    {
+        using var host = new Host();
+        host.Setting<bool>("7 - Herd", "Pen Mode").Value = penMode;
+        Pen(5);
+        // Four boars in the pen (capacity 5), two more just outside it but in the game's 10 m range.
+        Procreation parent = Pair(host, 1.5f, count: 6);
+        parent.m_pregnancyChance = 0f;
+        Host.Run(25f);
+        Assert.Equal(love, Love(parent));
+    }
+
+    [Theory]
+    [InlineData(3f, true, 0)]
+    [InlineData(0f, true, 2)]
+    [InlineData(3f, false, 2)]
+    public void MovingShipPausesBreeding(float speed, bool pause, int love)
+    {
+        using var host = new Host();
+        host.Setting<bool>("7 - Herd", "Pause Breeding On Moving Ships").Value = pause;
+        Pen(0, speed);
+        Procreation parent = Pair(host, 1f);
+        parent.m_pregnancyChance = 0f;
+        Host.Run(25f);
+        Assert.Equal(love, Love(parent));
+    }
+
+    [Fact]
+    public void BreedingCapabilityReportsActivity()
+    {
+        using var host = new Host();
+        Assert.True(ZalraRia.Cyribex.Crucible.Plugin.Services.Capabilities.TryResolve("cyribex.husbandry.breeding",
+            new Version(1, 0), out Func<bool> active));
+        Assert.True(active());
+        host.Setting<bool>("1 - General", "Breeding Enabled").Value = false;
+        Assert.False(active());
     }
 }
