@@ -73,6 +73,7 @@ public class BreedingTests
     {
         using var host = new Host();
         host.Setting<float>("6 - Breeding", "Content Breeding Bonus").Value = 100f;
+        host.Setting<float>("6 - Breeding", "Twins At 100").Value = 0f;
         Procreation petted = Pair(host, 2f, 30f), plain = Pair(host, -3f, 30f);
         FrameLoop.Step();
         Assert.True(petted.GetComponent<Tameable>().Interact(host.Player, false, false));
@@ -303,6 +304,7 @@ public class BreedingTests
         using var host = new Host();
         host.Setting<bool>("7 - Herd", "Strict Herd Limit").Value = strict;
         host.Setting<float>("7 - Herd", "Herd Size At 100").Value = 0f;
+        host.Setting<float>("6 - Breeding", "Twins At 100").Value = 0f;
         Procreation mother = Pair(host, 2f, count: 5);
         host.Husbandry(50);
         mother.MakePregnant();

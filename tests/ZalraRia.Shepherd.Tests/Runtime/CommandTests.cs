@@ -34,6 +34,7 @@ public class CommandTests
     public void BreedMakesTheAimedTameGiveBirth()
     {
         using Host host = Cheating(out Character boar);
+        host.Setting<float>("6 - Breeding", "Twins At 100").Value = 0f;
         Assert.Equal(new[] { Sent, Done }, Type("shepherd breed"));
         Procreation procreation = boar.GetComponent<Procreation>();
         Assert.True(procreation.IsPregnant() && procreation.IsDue());
