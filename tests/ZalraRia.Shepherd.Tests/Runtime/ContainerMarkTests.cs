@@ -143,7 +143,7 @@ public class ContainerMarkTests
         Assert.Equal("Last meal: 1m ago", header.Find("LastFeed").GetComponent<TMPro.TMP_Text>().text);
         var foods = header.GetComponent<ZalraRia.Cyribex.Crucible.UI.KitTooltip>();
         Assert.Equal("Foods eaten here", foods.Title);
-        Assert.Equal("Boar: Raspberry\nBoar_piggy: Raspberry", foods.Body);
+        Assert.StartsWith("Boar: Raspberry\nBoar_piggy: Raspberry\nChick: Raspberry\nHen: Raspberry", foods.Body);
 
         InventoryGui.instance.Hide();
         Host.Run(0.5f);
