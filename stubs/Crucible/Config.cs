@@ -63,12 +63,14 @@ namespace ZalraRia.Cyribex.Crucible
 
         /// <summary>
         /// The value in force: the entry's value while the product is active (for Session scope only a value
-        /// amended in the current session; with validate, only a value its bounds accept), else the fallback.
+        /// amended in the current session, or on a client the host's synced value; with validate, only a value its
+        /// bounds accept), else the fallback.
         /// </summary>
         public static T Effective<T>(ConfigEntry<T> entry, string productId, ConfigScope scope, T fallback = default, bool validate = false)
         {
             if (entry == null || !CyribexAuthority.ProductActive(productId, out _)) return fallback;
-            if (scope == ConfigScope.Session &&
+            // On a client the entry holds what the host synced; elsewhere only a value amended in this session counts.
+            if (scope == ConfigScope.Session && Plugin.Session.Role != SessionRole.Client &&
                 (!metadata.TryGetValue(entry, out var meta) || meta.AmendedGeneration != Plugin.Session.Generation)) return fallback;
             T value = entry.Value;
             AcceptableValueBase bounds = entry.Description?.AcceptableValues;

@@ -114,6 +114,32 @@ public class BreedingTests
         Assert.Equal(facts.Contains("season=3"), host.Setting<string>("Seasons", "Effective Facts").Value.EndsWith(facts));
     }
 
+    [Fact]
+    public void AClientReadsTheSeasonTheHostPublished()
+    {
+        ZNet.m_isServer = false;
+        try
+        {
+            using var host = new Host();
+            host.Setting<bool>("6 - Breeding", "Seasonal Breeding").Value = true;
+            // Jotunn hands the host's published facts to the client, then raises its sync event.
+            SessionSnapshot session = ZalraRia.Cyribex.Crucible.Plugin.Session;
+            host.Setting<string>("Seasons", "Effective Facts").Value = ZalraRia.Shepherd.Breeding.SeasonBreeding.Wrap(
+                session.WorldId, session.SessionId, "effects=1;season=3;day=2;length=10;breed=0");
+            var synced = new Jotunn.Utils.ConfigurationSynchronizationEventArgs();
+            synced.UpdatedPluginGUIDs.Add(ZalraRia.Shepherd.Runtime.Plugin.Guid);
+            Jotunn.Managers.SynchronizationManager.RaiseConfigurationSynchronized(synced);
+            Procreation parent = Pair(host, 2f);
+            parent.m_pregnancyChance = 0f;
+            Host.Run(25f);
+            Assert.Equal(0, Love(parent));
+        }
+        finally
+        {
+            ZNet.m_isServer = true;
+        }
+    }
+
     // ---- birth ----
 
     [Theory]
