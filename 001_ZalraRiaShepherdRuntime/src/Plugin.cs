@@ -160,6 +160,7 @@ public sealed class Plugin : BaseUnityPlugin
         LivestockPens.Clear();
         ContainerFeedMark.Shutdown();
         NativeFeeding.Shutdown();
+        OriginalItemArt.Shutdown();
         sourceImport?.Dispose();
         sourceImport = null;
         ShepherdSources.Shutdown();

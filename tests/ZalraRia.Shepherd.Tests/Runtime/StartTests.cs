@@ -1,3 +1,4 @@
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -18,8 +19,12 @@ public class StartTests
             Assert.DoesNotContain("rejected", host.Log);
             Assert.DoesNotContain("[Error", host.Log);
             Assert.NotNull(host.World.Scene.GetPrefab("shepherd_trough_plank"));
+            Assert.Single(Object.FindObjectsOfType<AssetBundle>());
+            // Shepherd alone shuts down; the art bundle it loaded goes with it.
+            Chainloader.Unload(ShepherdPlugin.Guid);
+            Assert.False(ShepherdPlugin.Ready);
+            Assert.Empty(Object.FindObjectsOfType<AssetBundle>());
         }
-        Assert.False(ShepherdPlugin.Ready);
         Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), method => Harmony.GetPatchInfo(method).Owners.Count > 0);
     }
 }
