@@ -8,6 +8,7 @@ using UnityEngine;
 using ZalraRia.Cyribex.Crucible;
 using ZalraRia.Shepherd.Breeding;
 using ZalraRia.Shepherd.Runtime.Adopted.Husbandry;
+using ZalraRia.Shepherd.Runtime.Feeding;
 using ZalraRia.Shepherd.Runtime.Integration;
 
 namespace ZalraRia.Shepherd.Runtime.Breeding;
@@ -130,17 +131,9 @@ public static class BreedingCommands
             || Vector3.Distance(character.GetPosition(), target.GetPosition()) > Reach + 1f)
             return OperationExecution<string>.Success("refused");
         context.MarkDecisionMade();
-        return Poll(Cyribex.Crucible.Plugin.PeerCommandClient.SendAsync<Request, string>(
+        return ContainerFeedMark.Poll(Cyribex.Crucible.Plugin.PeerCommandClient.SendAsync<Request, string>(
             target.GetOwner().ToString(CultureInfo.InvariantCulture), OwnerCommand,
             context.Identity.RequestId, request, CancellationToken.None));
-    }
-
-    static OperationExecution<string> Poll(Task<OperationResult<string>> task)
-    {
-        if (!task.IsCompleted) return OperationExecution<string>.Pending(() => Poll(task));
-        return task.Status == TaskStatus.RanToCompletion && task.Result.State == OperationState.Completed
-            ? OperationExecution<string>.Success(task.Result.Reply)
-            : OperationExecution<string>.RecoveryRequired();
     }
 
     static OperationExecution<string> ApplyOwner(PeerCommandContext context, Request request)

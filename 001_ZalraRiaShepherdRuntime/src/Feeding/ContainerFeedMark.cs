@@ -124,7 +124,7 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
                 context.Identity.RequestId, request, CancellationToken.None));
         }
 
-        static OperationExecution<string> Poll(Task<OperationResult<string>> task)
+        internal static OperationExecution<string> Poll(Task<OperationResult<string>> task)
         {
             // Re-polled until the relay task finishes; a fault, cancel or non-completed reply
             // requires recovery rather than a reply.
