@@ -86,7 +86,7 @@ public class BaseAI : MonoBehaviour
             return true;
         }
         float speed = m_character != null ? (run ? m_character.m_runSpeed : m_character.m_speed) : 1f;
-        float step = Mathf.Min(speed * dt, offset.magnitude - dist);
+        float step = Mathf.Min(speed * dt, offset.magnitude);
         LookAt(point);
         transform.position = transform.position + offset.normalized * step;
         return false;

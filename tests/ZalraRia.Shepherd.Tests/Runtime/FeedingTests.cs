@@ -22,6 +22,9 @@ public class FeedingTests
 
     private static Inventory Trough(Host host) => Holding(host, host.Spawn("shepherd_trough_plank", At), 3);
 
+    // Issue 21: from 8 m with Move Proximity 1.2 the walk must end inside the reach, not on its edge.
+    private static readonly Vector3 Far = new Vector3(8f, 0f, 0f);
+
     // A player-built chest, as the hammer leaves it.
     private static GameObject Chest(Host host)
     {
@@ -46,14 +49,15 @@ public class FeedingTests
     public void HungryTameWalksToTroughAndEatsOne()
     {
         using var host = new Host();
-        Inventory trough = Trough(host);
+        host.Setting<float>("2 - Feeding", "Move Proximity").Value = 1.2f;
+        Inventory trough = Holding(host, host.Spawn("shepherd_trough_plank", Far), 3);
         GameObject boar = Boar(host);
         Host.Run(Round);
         Assert.Equal(2, trough.CountItems("Raspberry"));
         Assert.True(Fed(boar), host.Log);
-        // It walked up to within Move Proximity of the trough's edge (0.6 + its radius 0.5 + 2.5).
-        float distance = Utils.DistanceXZ(boar.transform.position, At);
-        Assert.InRange(distance, 0f, 3.61f);
+        // It walked up to within Move Proximity of the trough's edge (0.6 + its radius 0.5 + 1.2).
+        float distance = Utils.DistanceXZ(boar.transform.position, Far);
+        Assert.InRange(distance, 0f, 2.3f);
         Assert.Contains("Boar ate one Raspberry", host.Log);
     }
 
