@@ -22,9 +22,6 @@ public class FeedingTests
 
     private static Inventory Trough(Host host) => Holding(host, host.Spawn("shepherd_trough_plank", At), 3);
 
-    // Issue 21: from 8 m with Move Proximity 1.2 the walk must end inside the reach, not on its edge.
-    private static readonly Vector3 Far = new Vector3(8f, 0f, 0f);
-
     // A player-built chest, as the hammer leaves it.
     private static GameObject Chest(Host host)
     {
@@ -45,19 +42,23 @@ public class FeedingTests
     // The boar's search for food comes round every 10 s; one round and the walk fit in 15 s.
     private const float Round = 15f;
 
-    [Fact]
-    public void HungryTameWalksToTroughAndEatsOne()
+    // Issue 21: from these distances the walk must end inside the reach, not on its edge.
+    [Theory]
+    [InlineData(8f, 1.2f)]
+    [InlineData(12f, 2.5f)]
+    public void HungryTameWalksToTroughAndEatsOne(float far, float proximity)
     {
         using var host = new Host();
-        host.Setting<float>("2 - Feeding", "Move Proximity").Value = 1.2f;
-        Inventory trough = Holding(host, host.Spawn("shepherd_trough_plank", Far), 3);
+        host.Setting<float>("2 - Feeding", "Move Proximity").Value = proximity;
+        host.Setting<float>("2 - Feeding", "Trough Range").Value = 15f;   // the default 10 m would not find one 12 m away
+        Vector3 at = new Vector3(far, 0f, 0f);
+        Inventory trough = Holding(host, host.Spawn("shepherd_trough_plank", at), 3);
         GameObject boar = Boar(host);
         Host.Run(Round);
         Assert.Equal(2, trough.CountItems("Raspberry"));
         Assert.True(Fed(boar), host.Log);
-        // It walked up to within Move Proximity of the trough's edge (0.6 + its radius 0.5 + 1.2).
-        float distance = Utils.DistanceXZ(boar.transform.position, Far);
-        Assert.InRange(distance, 0f, 2.3f);
+        // It walked up to within Move Proximity of the trough's edge (0.6 + its radius 0.5).
+        Assert.InRange(Utils.DistanceXZ(boar.transform.position, at), 0f, 1.1f + proximity);
         Assert.Contains("Boar ate one Raspberry", host.Log);
     }
 
