@@ -84,7 +84,7 @@ public class FeedingTests
         GameObject boar = Boar(host);
         host.Setting<float>("2 - Feeding", "Trough Range").Value = 2f;   // the boar does not look for it itself
         ZDOID animal = boar.GetComponent<ZNetView>().GetZDO().m_uid;
-        string take = TakeCodec.Encode(new TakeRequest(new TakeRequestId(7, 1), "Raspberry", new NetObjectId(animal.UserID, animal.ID)));
+        string take = TakeCodec.Encode(new TakeRequest(new TakeRequestId(animal.UserID, 1), "Raspberry", new NetObjectId(animal.UserID, animal.ID)));
 
         long owner = view.GetZDO().GetOwner();
         view.GetZDO().SetOwner(owner + 1);
