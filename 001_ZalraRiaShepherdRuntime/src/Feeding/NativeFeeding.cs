@@ -130,6 +130,7 @@ public static class NativeFeeding
                 feeding.UnpatchSelf();
                 installed = false;
                 TakeTransport.Release();
+                TroughFoodVisuals.Clear();
                 // This rethrows after the cleanup, so the failure reaches the caller. The next
                 // Tick sees installed false and tries again.
                 throw;

@@ -232,8 +232,9 @@ namespace ZalraRia.Shepherd.Breeding
             int sire = input.HasSire ? input.SireLevel : mother; // no partner: sireless
             if (!settings.TamedStars)
             {
-                // The offspring takes the mother's level, at least 1, with no husbandry stars.
-                int wildLevel = Math.Max(1, mother);
+                // The offspring takes the mother's level, at least 1 and the minimum offspring
+                // level, with no husbandry stars.
+                int wildLevel = Math.Max(Math.Max(1, mother), input.MinOffspringLevel);
                 return new InheritanceResult(wildLevel,
                     Math.Max(mother, sire), wildLevel,
                     wildLevel, false, false);

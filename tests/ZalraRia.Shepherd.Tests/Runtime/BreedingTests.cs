@@ -145,9 +145,10 @@ public class BreedingTests
     [Theory]
     [InlineData("ParentMean", 0f, 0f, true, 3)]
     [InlineData("ParentMean", 0f, 0f, false, 2)]
+    [InlineData("ParentMean", 0f, 0f, false, 3, 3)]
     [InlineData("Vanilla", 100f, 0f, true, 3)]
     [InlineData("Vanilla", 0f, 100f, true, 3)]
-    public void OffspringLevelFollowsStarInheritance(string mode, float birthStar, float keeper, bool allow, int level)
+    public void OffspringLevelFollowsStarInheritance(string mode, float birthStar, float keeper, bool allow, int level, int floor = 0)
     {
         using var host = new Host();
         host.Husbandry(keeper);
@@ -157,10 +158,13 @@ public class BreedingTests
         host.Setting<float>("6 - Breeding", "Better Offspring At 100").Value = 100f;
         using ProductRegistration wildblood = Offer<Func<bool>>("cyribex.wildblood.offspring_stars", () => allow);
         Procreation mother = Pair(host, 2f, 10f, 2, 3);
+        mother.m_minOffspringLevel = floor;
         mother.MakePregnant();
         Host.Run(25f);
-        // Parents 2 and 3: their mean, or the mother's 2 plus a birth or husbandry star; without Wildblood's leave the mother's.
+        // Parents 2 and 3: their mean, or the mother's 2 plus a birth or husbandry star; without Wildblood's leave the
+        // mother's, raised to the creature's minimum offspring level.
         Assert.Equal(level, Newborn().GetLevel());
+        Assert.Contains("birth: Boar level " + level, host.Log);
     }
 
     [Fact]

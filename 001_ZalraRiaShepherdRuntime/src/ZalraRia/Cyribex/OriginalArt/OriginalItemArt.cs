@@ -52,40 +52,50 @@ internal static class OriginalItemArt
             throw new InvalidOperationException("Original item art bundle did not load: " + resource);
         }
 
-        using Stream catalogStream = assembly.GetManifestResourceStream(
-            "CyriBex.OriginalItems.catalog.json");
-        using StreamReader reader = new(catalogStream!);
-        ids = new Dictionary<string, string>(StringComparer.Ordinal);
-        Catalog catalog = JsonConvert.DeserializeObject<Catalog>(reader.ReadToEnd());
-        if (catalog == null || catalog.assets == null || catalog.assets.Length == 0)
+        // A catalog that fails to parse releases the bundle again, so the next call reloads and
+        // reports the same fault instead of finding half-built maps behind a loaded bundle.
+        try
         {
-            throw new InvalidDataException("Original item catalog contains no assets");
-        }
-        // Only surfaces with a native prefab are kept; others fall back to the default native
-        // material when dressed.
-        nativeMaterials = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (Surface material in catalog.materials ?? Array.Empty<Surface>())
-        {
-            if (!string.IsNullOrEmpty(material.nativePrefab))
+            using Stream catalogStream = assembly.GetManifestResourceStream(
+                "CyriBex.OriginalItems.catalog.json");
+            using StreamReader reader = new(catalogStream!);
+            ids = new Dictionary<string, string>(StringComparer.Ordinal);
+            Catalog catalog = JsonConvert.DeserializeObject<Catalog>(reader.ReadToEnd());
+            if (catalog == null || catalog.assets == null || catalog.assets.Length == 0)
             {
-                // Add throws on a duplicate surface id, so the catalog must list each id once.
-                nativeMaterials.Add(material.id, material.nativePrefab);
+                throw new InvalidDataException("Original item catalog contains no assets");
             }
-        }
-        // Each asset answers to its own id and to every alias in its prefab list; an alias equal
-        // to the id is skipped so it is not added twice.
-        foreach (Entry entry in catalog.assets)
-        {
-            ids.Add(entry.id, entry.id);
-            foreach (string prefab in entry.prefabs ?? Array.Empty<string>())
+            // Only surfaces with a native prefab are kept; others fall back to the default native
+            // material when dressed.
+            nativeMaterials = new Dictionary<string, string>(StringComparer.Ordinal);
+            foreach (Surface material in catalog.materials ?? Array.Empty<Surface>())
             {
-                if (prefab != entry.id)
+                if (!string.IsNullOrEmpty(material.nativePrefab))
                 {
-                    // An alias shared by two assets, or equal to another asset's id, makes Add
-                    // throw and aborts loading.
-                    ids.Add(prefab, entry.id);
+                    // Add throws on a duplicate surface id, so the catalog must list each id once.
+                    nativeMaterials.Add(material.id, material.nativePrefab);
                 }
             }
+            // Each asset answers to its own id and to every alias in its prefab list; an alias equal
+            // to the id is skipped so it is not added twice.
+            foreach (Entry entry in catalog.assets)
+            {
+                ids.Add(entry.id, entry.id);
+                foreach (string prefab in entry.prefabs ?? Array.Empty<string>())
+                {
+                    if (prefab != entry.id)
+                    {
+                        // An alias shared by two assets, or equal to another asset's id, makes Add
+                        // throw and aborts loading.
+                        ids.Add(prefab, entry.id);
+                    }
+                }
+            }
+        }
+        catch
+        {
+            Shutdown();
+            throw;
         }
     }
 
@@ -227,7 +237,17 @@ internal static class OriginalItemArt
                     {
                         surfaceSource = ObjectDB.instance.GetItemPrefab(nativePrefab);
                     }
-                    source = NativeBaseMaterial(surfaceSource);
+                    try
+                    {
+                        source = NativeBaseMaterial(surfaceSource);
+                    }
+                    catch
+                    {
+                        // The template is not cached yet, so a missing surface source destroys it
+                        // here rather than leaving a hidden model behind on every retry.
+                        UnityEngine.Object.Destroy(model);
+                        throw;
+                    }
                 }
                 // Copying the native material keeps the game's shader; only the albedo, tint and a
                 // few scalars come from the bundle material.
