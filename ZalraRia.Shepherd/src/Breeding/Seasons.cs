@@ -19,8 +19,8 @@ namespace ZalraRia.Shepherd.Breeding
             Stop = rate <= 0f;
             // Nonzero rates are clamped to 0.25..3, e.g. 0.1 becomes 0.25 and 5 becomes 3.
             if (Stop) Rate = 0f;
-            else if (rate < 0.25f) Rate = 0.25f;
-            else if (rate > 3f) Rate = 3f;
+            else if (rate < SeasonBreeding.MinRate) Rate = SeasonBreeding.MinRate;
+            else if (rate > SeasonBreeding.MaxRate) Rate = SeasonBreeding.MaxRate;
             else Rate = rate;
         }
 

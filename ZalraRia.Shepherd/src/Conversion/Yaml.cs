@@ -237,7 +237,7 @@ public static class SourceModules
         HashSet<string> owners = new HashSet<string>(installed, StringComparer.Ordinal);
         // An unknown (null) husbandry switch counts as on.
         bool gsNative = owners.Contains(GrindstoneSkills) && gsHusbandry != false;
-        SourceModuleDecision decision = new SourceModuleDecision
+        return new SourceModuleDecision
         {
             Feeding = owners.Contains(AutoFeedRedux) || gsNative,
             Husbandry = gsNative,
@@ -246,6 +246,5 @@ public static class SourceModules
             Containers =
                 owners.Contains(OpenKeep) && openKeepPets != false
         };
-        return decision;
     }
 }

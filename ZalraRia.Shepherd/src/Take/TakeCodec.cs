@@ -144,11 +144,11 @@ namespace ZalraRia.Shepherd.Take
         /// fail.
         /// </summary>
         public static bool IsItem(string item) => !string.IsNullOrEmpty(item) &&
-                                                 item.Length <= 128 && item.IndexOf('|') < 0;
+                                                 item.Length <= TakeProtocol.MaxItemNameLength && item.IndexOf('|') < 0;
         private static void RequireItem(string item)
         {
             if (!IsItem(item)) throw new ArgumentException(
-                "An item name is 1 to " + 128.ToString() + " characters without '|'.", nameof(item));
+                "An item name is 1 to " + TakeProtocol.MaxItemNameLength.ToString() + " characters without '|'.", nameof(item));
         }
 
         private static string[] Split(string text, string kind, int count)

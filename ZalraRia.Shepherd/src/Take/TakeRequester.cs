@@ -22,7 +22,7 @@ namespace ZalraRia.Shepherd.Take
         /// </summary>
         private readonly HashSet<TakeRequestId> applied = new HashSet<TakeRequestId>();
 
-        public TakeRequester(long issuer, double timeout = 10)
+        public TakeRequester(long issuer, double timeout = TakeProtocol.ReplyTimeoutSeconds)
         {
             // Written as !(timeout > 0) so that NaN is rejected along with zero and negatives.
             if (!(timeout > 0)) throw new ArgumentOutOfRangeException(nameof(timeout));
@@ -35,20 +35,20 @@ namespace ZalraRia.Shepherd.Take
 
         /// <summary>True while a live request holds the animal, blocking re-derivation.</summary>
         public bool IsBlocking(NetObjectId animal, double now) =>
-            pending.TryGetValue(animal, out (TakeRequest r, double s) entry) && now - entry.s < timeout;
+            pending.TryGetValue(animal, out (TakeRequest request, double since) entry) && now - entry.since < timeout;
 
         public TakeRequest TryBegin(NetObjectId animal, string itemName, double now)
         {
             if (!TakeCodec.IsItem(itemName)) throw new ArgumentException("Invalid item name.", nameof(itemName));
-            if (pending.TryGetValue(animal, out (TakeRequest r, double s) entry))
+            if (pending.TryGetValue(animal, out (TakeRequest request, double since) entry))
             {
                 // A live request still holds the animal, so the caller gets null and must not send
                 // again.
-                if (now - entry.s < timeout) return null;
+                if (now - entry.since < timeout) return null;
                 // After the timeout the same request is reused with a fresh start time. The server
                 // then sees a known id and can answer Resend instead of granting a second item.
-                pending[animal] = (entry.r, now);
-                return entry.r;
+                pending[animal] = (entry.request, now);
+                return entry.request;
             }
 
             // Sequence is checked before it is incremented, so uint.MaxValue itself is never
@@ -76,8 +76,8 @@ namespace ZalraRia.Shepherd.Take
             if (!applied.Add(meal.Id)) return MealDecision.Duplicate;
             // The pending entry is cleared only when the meal answers that animal's current
             // request. A meal for an older id still applies but leaves the newer request pending.
-            if (pending.TryGetValue(animal, out (TakeRequest r, double s) entry) &&
-                entry.r.Id.Equals(meal.Id)) pending.Remove(animal);
+            if (pending.TryGetValue(animal, out (TakeRequest request, double since) entry) &&
+                entry.request.Id.Equals(meal.Id)) pending.Remove(animal);
             return MealDecision.Apply;
         }
     }

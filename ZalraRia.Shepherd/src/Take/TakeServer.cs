@@ -12,7 +12,7 @@ namespace ZalraRia.Shepherd.Take
         private readonly Dictionary<TakeRequestId, double> seen =
             new Dictionary<TakeRequestId, double>();
 
-        public DedupeRing(int capacity = 256, double window = 60)
+        public DedupeRing(int capacity = TakeProtocol.DedupeCapacity, double window = TakeProtocol.DedupeWindowSeconds)
         {
             // window uses !(x > 0) so NaN is refused along with zero and negatives.
             if (capacity <= 0) throw new System.ArgumentOutOfRangeException(nameof(capacity));

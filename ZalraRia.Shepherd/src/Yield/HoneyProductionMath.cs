@@ -15,11 +15,11 @@ namespace ZalraRia.Shepherd.Yield
             if (!Finite(daySeconds) || daySeconds <= 0) return 0;
             // In per-player mode at least one honey per day is produced even with no one online.
             // The fixed rate is clamped to 0 to 1000.
-            float cap = perPlayer ? Math.Max(1, online)
+            float perDay = perPlayer ? Math.Max(1, online)
                 : (Finite(fixedPerDay) ? Math.Max(0f, Math.Min(1000f, fixedPerDay)) : 0f);
             // For example, a 1800 second day with a fixed rate of 3 gives one honey every 600
             // seconds. A rate of 0 gives 0, which means unusable.
-            float cadence = cap > 0 ? daySeconds / cap : 0;
+            float cadence = perDay > 0 ? daySeconds / perDay : 0;
             return Finite(cadence) && cadence > 0 ? cadence : 0;
         }
 
@@ -46,7 +46,7 @@ namespace ZalraRia.Shepherd.Yield
             total = product + elapsed;
             remainder = product;
             if (!Finite(product) || product < 0 || !Finite(elapsed) || elapsed < 0 || !Finite(seconds) ||
-                seconds <= 0 || !Finite(total) || (double)total / seconds >= 2147483647.0) return false;
+                seconds <= 0 || !Finite(total) || (double)total / seconds >= int.MaxValue) return false;
             // Only a total strictly above one interval is reduced. For example, 50 + 30 with
             // seconds 60 gives 20, while a total of exactly 60 stays 60.
             remainder = total > seconds ? total - (int)(total / seconds) * seconds : total;
