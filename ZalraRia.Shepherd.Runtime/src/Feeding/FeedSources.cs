@@ -99,7 +99,7 @@ public static class FeedSources
         var zdo = container.m_nview.GetZDO();
         var piece = container.GetComponentInParent<Piece>();
 
-        var verdict = ContainerEligibility.IsFeedSource(new ContainerFacts(
+        return ContainerEligibility.IsFeedSource(new ContainerFacts(
             isTrough: false,
             isPrivate: container.m_privacy == Container.PrivacySetting.Private,
             // A player-built piece, and nobody's tomb.
@@ -109,8 +109,6 @@ public static class FeedSources
             shepherdMarked: zdo.GetBool("shepherd.feed"),
             shepherdDenied: zdo.GetBool("shepherd.feed_deny")),
             Selection());
-
-        return verdict;
     }
 
     private static ContainerSelectionMode Selection() =>
@@ -175,7 +173,7 @@ public static class FeedSources
         // The counter is per thread, and Load can nest, so a depth counter is used rather than a
         // flag.
         if (loading > 0 || inventory is null || item is null) return false;
-        if (!TroughInventories.TryGetValue(inventory, out var container)) return false;
+        if (!TroughInventories.TryGetValue(inventory, out _)) return false;
 
         return !TroughFilter.Accepts(item.m_shared.m_name, Edible());
     }

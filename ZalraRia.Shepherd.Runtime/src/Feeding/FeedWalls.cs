@@ -29,7 +29,7 @@ public static class FeedWalls
         // When the source is at the animal's own position, there is nothing between them. That
         // counts as no wall.
         if (length < 0.001f) return !requireWall;
-        var ray = (point - eye) / length;
+        var direction = (point - eye) / length;
 
         // Walls the line goes through, as distances along it.
         var cuts = new List<FeedSolidSpan>();
@@ -50,8 +50,8 @@ public static class FeedWalls
             // with a 2 m box and a 3 m line, the offset is about 6 m.
             var wrap = hit.bounds.size.magnitude + length + 1f;
             var span = length + 2f * wrap;
-            var entering = hit.Raycast(new Ray(eye - ray * wrap, ray), out var ahead, span);
-            var leaving = hit.Raycast(new Ray(point + ray * wrap, -ray), out var behind, span);
+            var entering = hit.Raycast(new Ray(eye - direction * wrap, direction), out var ahead, span);
+            var leaving = hit.Raycast(new Ray(point + direction * wrap, -direction), out var behind, span);
             if (!entering && !leaving) continue;
             // Seen from one side only, the collider encloses an end of the line, so the source is
             // treated as sealed off.

@@ -59,7 +59,7 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
                 long session = LocalPeer;
                 if (requester == null || requesterSession != session)
                 {
-                    requester = new TakeRequester(session, 10);
+                    requester = new TakeRequester(session, TakeProtocol.ReplyTimeoutSeconds);
                     requesterSession = session;
                 }
 

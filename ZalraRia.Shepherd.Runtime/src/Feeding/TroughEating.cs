@@ -147,7 +147,7 @@ public static class TroughEating
 	static bool WallSpot(MonsterAI ai, Container source, out Vector3 spot)
 	{
 		bool Reach(Vector3 footing) =>
-			FeedMath.InReach(Utils.DistanceXZ(footing, source.transform.position), 0.6f,
+			FeedMath.InReach(Utils.DistanceXZ(footing, source.transform.position), FeedSources.SourceRadius,
 				ai.m_character.GetRadius(), ShepherdSettings.MoveProximity.Value,
 				source.transform.position.y - footing.y) && FeedWalls.From(ai, source, footing, true);
 		spot = Spot(ai, source);
@@ -206,13 +206,13 @@ public static class TroughEating
 
 	static Vector3 Spot(MonsterAI ai, Container source)
 	{
-		var source_pos = source.transform.position;
-		var away = ai.transform.position - source_pos;
+		var sourcePosition = source.transform.position;
+		var away = ai.transform.position - sourcePosition;
 		away.y = 0f;
 		// An animal standing on the container's centre gets a fixed forward direction instead of a
 		// zero vector.
 		if (away.sqrMagnitude < 0.0001f) away = Vector3.forward;
-		return source_pos + away.normalized * (float)FeedMath.StandOff(0.6f, ai.m_character.GetRadius());
+		return sourcePosition + away.normalized * (float)FeedMath.StandOff(FeedSources.SourceRadius, ai.m_character.GetRadius());
 	}
 
 	/// <summary>With walls in the way, a straight line at the container is nowhere to go; ground beyond it is.</summary>
@@ -222,14 +222,14 @@ public static class TroughEating
 		var away = ai.transform.position - centre;
 		away.y = 0f;
 		var bearing = away.sqrMagnitude < 0.0001f ? 0f : Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg;
-		var standOff = (float)FeedMath.StandOff(0.6f, ai.m_character.GetRadius());
+		var standOff = (float)FeedMath.StandOff(FeedSources.SourceRadius, ai.m_character.GetRadius());
 		var side = Sides.GetOrCreateValue(source);
 		// The bearing that worked last time is tried first; zero means none is stored yet.
 		if (side.Bearing != 0f && ai.HavePath(spot = SpotAt(centre, side.Bearing, standOff))) return true;
 		// Eight points at 45 degree steps around the container, starting from the side the animal
 		// is on.
-		foreach (var step in FeedMath.RingOrder(8)) {
-			var candidate = bearing + step * 360f / 8f;
+		foreach (var step in FeedMath.RingOrder(FeedMath.RingBearings)) {
+			var candidate = bearing + step * 360f / FeedMath.RingBearings;
 			if (!ai.HavePath(spot = SpotAt(centre, candidate, standOff))) continue;
 			// A found bearing of exactly 0 is stored as 360 so it is not read back as "none
 			// stored".
@@ -264,11 +264,11 @@ public static class TroughEating
 			? HusbandryCompanionSettings.FeederRange.Value : ShepherdSettings.ContainerRange.Value;
 		// Eating needs the animal near enough horizontally, allowing for its radius and the height
 		// gap.
-		var close = FeedMath.MayEatFrom(distance, 0.6f, radius, proximity, requireMove,
+		var close = FeedMath.MayEatFrom(distance, FeedSources.SourceRadius, radius, proximity, requireMove,
 			reach, source.y - ai.transform.position.y);
 		if (!close || (requireMove && !FeedWalls.InReach(ai, meal.Source, false))) {
 			// A wall can block the straight line to the feed while open ground gets close - route to it instead, but only find a new way round when one fails, never every frame.
-			if (Time.time - meal.Checked >= 2.0) {
+			if (Time.time - meal.Checked >= FeedMath.SpotRecheckSeconds) {
 				meal.Checked = Time.time;
 				if (ai.HavePath(meal.Spot) || ReachableSpot(ai, meal.Source, out meal.Spot)) meal.Direct = false;
 				else if (DirectSpot(ai, meal.Source, out meal.Spot)) meal.Direct = true;
@@ -279,7 +279,7 @@ public static class TroughEating
 			if (!arrived) return true;
 			// Arriving at the spot is not enough; the meal is dropped if the feed is still out of
 			// reach from there.
-			if (!FeedMath.InReach(Utils.DistanceXZ(ai.transform.position, source), 0.6f,
+			if (!FeedMath.InReach(Utils.DistanceXZ(ai.transform.position, source), FeedSources.SourceRadius,
 				radius, proximity, source.y - ai.transform.position.y)) { Meals.Remove(ai); return false; }
 		}
 		if (requireMove && !FeedWalls.InReach(ai, meal.Source, false)) {

@@ -117,11 +117,11 @@ internal sealed class TroughFoodVisuals : MonoBehaviour
 			// being at most 0.35 and at most a quarter of the surface width.
 			var lateral = foods.Count == 1 ? 0f : (i - (foods.Count - 1) / 2f)
 				* Mathf.Min(0.35f, surface.size.x / 4f);
-			var base_center = new Vector3(itemBounds.Value.center.x,
+			var baseCenter = new Vector3(itemBounds.Value.center.x,
 				itemBounds.Value.min.y, itemBounds.Value.center.z);
 			// The model's bottom centre is put 0.025 above the surface top, after scaling.
 			item.transform.localPosition = new Vector3(surface.center.x + lateral,
-				surface.max.y + 0.025f, surface.center.z) - base_center * scale;
+				surface.max.y + 0.025f, surface.center.z) - baseCenter * scale;
 		}
 		shown = key;
 	}

@@ -309,12 +309,12 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
 
             // Without Grindstones, and with nothing else under its feeder name, that name resolves
             // to the feed barrel so saved feeders still load.
-            int field = "grindstone_feeder".GetStableHashCode();
+            int feederHash = "grindstone_feeder".GetStableHashCode();
             // Never overrides a real Grindstones feeder or another mod's prefab under that name.
-            if (!Chainloader.PluginInfos.ContainsKey(GrindstoneGuid) && !scene.m_namedPrefabs.ContainsKey(field)
+            if (!Chainloader.PluginInfos.ContainsKey(GrindstoneGuid) && !scene.m_namedPrefabs.ContainsKey(feederHash)
                 && Prefabs.TryGetValue("shepherd_feed_barrel", out GameObject barrel))
             {
-                scene.m_namedPrefabs[field] = barrel;
+                scene.m_namedPrefabs[feederHash] = barrel;
             }
         }
 
@@ -471,7 +471,7 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
         }
 
         [HarmonyPatch(typeof(Player), "HaveRequirements", new Type[] { typeof(Piece), typeof(Player.RequirementMode) })]
-        private static class Requirements_Gate
+        private static class RequirementsGate
         {
             [HarmonyPostfix]
             private static void Postfix(Player __instance, Piece piece, ref bool __result)
@@ -487,7 +487,7 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
         }
 
         [HarmonyPatch(typeof(PieceTable), nameof(PieceTable.UpdateAvailable))]
-        private static class Menu_Gate
+        private static class MenuGate
         {
             [HarmonyPostfix]
             private static void Postfix(PieceTable __instance, Player player)

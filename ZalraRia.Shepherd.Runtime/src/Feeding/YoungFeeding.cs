@@ -34,7 +34,7 @@ namespace ZalraRia.Shepherd.Runtime.Feeding
             Growup growup = ai != null ? ai.GetComponent<Growup>() : null;
             Tameable grown = growup != null && growup.m_grownPrefab != null ? growup.m_grownPrefab.GetComponent<Tameable>() : null;
             // A young form with no tameable grown form passes 0 as the fed duration.
-            return YoungMealPacing.Interval(grown != null ? (double)grown.m_fedDuration : 0);
+            return YoungMealPacing.Interval(grown != null ? grown.m_fedDuration : 0);
         }
 
         public static bool Due(MonsterAI ai)

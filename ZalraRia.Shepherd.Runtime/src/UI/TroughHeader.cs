@@ -197,13 +197,13 @@ internal static class TroughHeader
             // species.Count did not grow.
             if (button == null) { continue; }
             CharacterDrop drop = ai.GetComponent<CharacterDrop>();
-            ItemDrop drops = drop != null ? drop.m_drops
+            ItemDrop trophy = drop != null ? drop.m_drops
                 .Select(entry => entry.m_prefab != null ? entry.m_prefab.GetComponent<ItemDrop>() : null)
                 .FirstOrDefault(item => item != null && item.m_itemData.m_shared.m_itemType ==
                     ItemDrop.ItemData.ItemType.Trophy) : null;
             // Prefers the species' trophy icon and falls back to its first food's icon; with
             // neither the icon keeps its glyph.
-            ItemDrop representative = drops != null ? drops : ai.m_consumeItems.FirstOrDefault(item => item != null);
+            ItemDrop representative = trophy != null ? trophy : ai.m_consumeItems.FirstOrDefault(item => item != null);
             if (representative != null) { button.SetSprite(representative.m_itemData.GetIcon(), false); }
             button.Tooltip(Local(ai.GetComponent<Character>().m_name), Details(ai));
             // The complete derivation is this header's single native row tooltip; one tab stop

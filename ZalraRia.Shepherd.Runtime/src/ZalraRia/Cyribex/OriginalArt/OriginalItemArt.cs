@@ -221,16 +221,16 @@ internal static class OriginalItemArt
         Dictionary<Material, Material> dress = new();
         foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
         {
-            renderer.sharedMaterials = renderer.sharedMaterials.Select(original =>
+            renderer.sharedMaterials = renderer.sharedMaterials.Select(bundleMaterial =>
             {
-                if (dress.TryGetValue(original, out Material existingDress))
+                if (dress.TryGetValue(bundleMaterial, out Material existingDress))
                 {
                     return existingDress;
                 }
                 Material source = nativeMaterial;
                 // Instanced materials carry a " (Instance)" suffix that would stop the catalog id
                 // from matching.
-                if (nativeMaterials.TryGetValue(original.name.Replace(" (Instance)", ""), out string nativePrefab))
+                if (nativeMaterials.TryGetValue(bundleMaterial.name.Replace(" (Instance)", ""), out string nativePrefab))
                 {
                     GameObject surfaceSource = scene == null ? null : scene.GetPrefab(nativePrefab);
                     if (surfaceSource == null && ObjectDB.instance != null)
@@ -253,15 +253,15 @@ internal static class OriginalItemArt
                 // few scalars come from the bundle material.
                 Material dressed = new(source)
                 {
-                    name = "MW_" + original.name
+                    name = "MW_" + bundleMaterial.name
                 };
                 if (dressed.HasProperty("_MainTex"))
                 {
-                    dressed.SetTexture("_MainTex", original.mainTexture);
+                    dressed.SetTexture("_MainTex", bundleMaterial.mainTexture);
                 }
                 if (dressed.HasProperty("_Color"))
                 {
-                    dressed.SetColor("_Color", original.color);
+                    dressed.SetColor("_Color", bundleMaterial.color);
                 }
                 // Tiling and offset are reset so the native material's own texture transform does
                 // not warp the bundle texture.
@@ -288,11 +288,11 @@ internal static class OriginalItemArt
                 if (dressed.HasProperty("_Glossiness"))
                 {
                     // GetFloat reads 0 when the bundle material lacks the property.
-                    dressed.SetFloat("_Glossiness", original.GetFloat("_Glossiness"));
+                    dressed.SetFloat("_Glossiness", bundleMaterial.GetFloat("_Glossiness"));
                 }
                 if (dressed.HasProperty("_Metallic"))
                 {
-                    dressed.SetFloat("_Metallic", original.GetFloat("_Metallic"));
+                    dressed.SetFloat("_Metallic", bundleMaterial.GetFloat("_Metallic"));
                 }
                 if (dressed.HasProperty("_MetalGloss"))
                 {
@@ -300,10 +300,10 @@ internal static class OriginalItemArt
                 }
                 // Emission is carried over only when the bundle material had it enabled; otherwise
                 // it is forced off and black.
-                if (dressed.HasProperty("_EmissionColor") && original.IsKeywordEnabled("_EMISSION"))
+                if (dressed.HasProperty("_EmissionColor") && bundleMaterial.IsKeywordEnabled("_EMISSION"))
                 {
                     dressed.EnableKeyword("_EMISSION");
-                    dressed.SetColor("_EmissionColor", original.GetColor("_EmissionColor"));
+                    dressed.SetColor("_EmissionColor", bundleMaterial.GetColor("_EmissionColor"));
                 }
                 else if (dressed.HasProperty("_EmissionColor"))
                 {
@@ -313,7 +313,7 @@ internal static class OriginalItemArt
                 // Dressed materials are tracked so Shutdown can destroy them; Unload(false) would
                 // leave them alive.
                 ownedMaterials.Add(dressed);
-                dress.Add(original, dressed);
+                dress.Add(bundleMaterial, dressed);
                 return dressed;
             }).ToArray();
         }
