@@ -83,13 +83,13 @@ public static class BreedingHooks
         public float TotalRange;
     }
 
-    // priority 800: runs early; the finalizer is unconditional, so none of our
+    // Priority.First: runs early; the finalizer is unconditional, so none of our
     // state can leak to the next birth.
     [HarmonyPatch(typeof(Procreation), nameof(Procreation.Procreate))]
     private static class Procreate
     {
         [HarmonyPrefix]
-        [HarmonyPriority(800)]
+        [HarmonyPriority(Priority.First)]
         private static bool Prefix(Procreation __instance, out Call __state)
         {
             // Untamed or unowned parents pass straight through with a null state, so the postfix
@@ -107,7 +107,7 @@ public static class BreedingHooks
             // A null state, when Begin failed inside Run, lets the native call run unmodified. A
             // deferred birth skips it, so this tick spawns nothing and the birth is retried on a
             // later call.
-            __state = NativeBreeding.Run("breeding call", p => Begin(p), parent, (Call)null);
+            __state = NativeBreeding.Run("breeding call", p => Begin(p), parent, null);
             return __state == null || !__state.DeferBirth;
         }
 
@@ -247,11 +247,10 @@ public static class BreedingHooks
         // A fresh token per birth. Its stable hash seeds trait inheritance, so the same token
         // always gives the same inherited result.
         var token = InstanceToken.New().Value;
-        float breederSkill = husbandry;
         global::Character mother = parent.m_character;
         BirthInput input = new BirthInput(token, MotherRecord(parent), NameOf(mother),
             mother != null ? mother.GetLevel() : 1, BreedingStore.ReadPendingSire(stored),
-            parent.m_minOffspringLevel, breederSkill, EnvMan.instance != null ? EnvMan.instance.GetDay() : 0,
+            parent.m_minOffspringLevel, husbandry, EnvMan.instance != null ? EnvMan.instance.GetDay() : 0,
             BreederName(parent.transform.position), ShepherdSettings.RecordLineage.Value, "");
         bool stars = WildbloodOffspringStars.Allow();
         c.Stars = stars;

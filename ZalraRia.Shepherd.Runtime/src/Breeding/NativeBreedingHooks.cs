@@ -68,7 +68,7 @@ namespace ZalraRia.Shepherd.Runtime.Breeding
             var limited = NativeBreeding.HerdOn;
             // Herd size only contributes when the herd limit and husbandry are both on; otherwise
             // it is 0.
-            var size = limited && NativeHusbandry.Active ? (double)HusbandryBreedingSettings.HerdSize.Value : 0.0;
+            var size = limited && NativeHusbandry.Active ? HusbandryBreedingSettings.HerdSize.Value : 0.0;
             // Counting nearby creatures is skipped for ExtraMax and Maximum, which need only the
             // limit, so nearby stays 0 there.
             int nearby = counted ? Count(parent) : 0;

@@ -145,7 +145,7 @@ namespace ZalraRia.Shepherd.Runtime.Breeding
                 if (inheritance)
                 {
                     BreedingStore.SetTraits(store, plan.Egg.Traits);
-                    WildbloodTraitsCapability.Current.Apply((object)creature, plan.Egg.Traits);
+                    WildbloodTraitsCapability.Current.Apply(creature, plan.Egg.Traits);
                 }
                 if (twin) BreedingStore.SetIsTwin(store, true);
             }

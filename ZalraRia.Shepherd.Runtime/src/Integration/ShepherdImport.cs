@@ -124,9 +124,9 @@ namespace ZalraRia.Shepherd.Runtime.Integration
                 converter.Preview(source_values), hash, TargetHash(), ZalraRia.Cyribex.Crucible.Plugin.Session.Generation);
             // The report is rewritten on every preview, one file per source, overwriting the
             // previous one.
-            string id = Path.Combine(Paths.ConfigPath, "Cyribex", "shepherd", "import-" + source.ToString().ToLowerInvariant() + ".txt");
-            Directory.CreateDirectory(Path.GetDirectoryName(id));
-            File.WriteAllText(id, document.ToString(), new UTF8Encoding(false));
+            string reportPath = Path.Combine(Paths.ConfigPath, "Cyribex", "shepherd", "import-" + source.ToString().ToLowerInvariant() + ".txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(reportPath));
+            File.WriteAllText(reportPath, document.ToString(), new UTF8Encoding(false));
             return document;
         }
         private void Editable(ConfigEntryBase entry)
@@ -144,9 +144,9 @@ namespace ZalraRia.Shepherd.Runtime.Integration
             if (!ReferenceEquals(document.Owner, this)) throw new ArgumentException("Preview belongs to another importer.");
             // Recomputes the source hash now; a changed source, target or session generation voids
             // the preview.
-            Read(SourcePath(document.Plan.Source), out string source);
+            Read(SourcePath(document.Plan.Source), out string sourceHash);
             if (document.Generation != ZalraRia.Cyribex.Crucible.Plugin.Session.Generation ||
-                document.SourceSha256 != source || document.TargetSha256 != TargetHash())
+                document.SourceSha256 != sourceHash || document.TargetSha256 != TargetHash())
                 throw new InvalidOperationException("Source, target or session changed; preview again.");
             if (document.Conversion.Errors.Count != 0) throw new ArgumentException("Preview contains invalid values.");
             // Every mapped target must still be editable, checked each time admission runs.

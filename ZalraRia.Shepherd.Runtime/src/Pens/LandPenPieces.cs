@@ -30,7 +30,7 @@ namespace ZalraRia.Shepherd.Runtime.Pens
         /// Falls back to 12 before Initialize supplies a reader; LandPenDefinition.Capacity gets
         /// the last word on the value.
         /// </summary>
-        internal static int Capacity => LandPenDefinition.Capacity(capacity?.Invoke() ?? 12);
+        internal static int Capacity => LandPenDefinition.Capacity(capacity?.Invoke() ?? LandPenDefinition.DefaultCapacity);
         public static void Initialize(Func<int> readCapacity, Func<string> readRecipe)
         {
             // Shutdown first so a second Initialize never leaves an earlier Harmony instance
@@ -108,7 +108,7 @@ namespace ZalraRia.Shepherd.Runtime.Pens
                 if (ObjectDB.instance == null)
                     return;
                 ApplyRecipe();
-                PieceTable table = dr("Hammer")?.m_itemData.m_shared.m_buildPieces;
+                PieceTable table = Item("Hammer")?.m_itemData.m_shared.m_buildPieces;
                 if (table != null && !table.m_pieces.Contains(prefab))
                     table.m_pieces.Add(prefab);
                 failed = false;
@@ -134,7 +134,7 @@ namespace ZalraRia.Shepherd.Runtime.Pens
             // since the fence layout assumes the gate spans X and is thin on Z.
             if (gateBox.size.x < 1f || gateBox.size.x > 5.5f || gateBox.size.z > 1.5f || gateBox.size.y < .8f || gateBox.size.y > 5f)
                 throw new InvalidOperationException("native gate orientation/extent is outside the measured construction bounds");
-            const float width = 6f, depth = 6f, height = 1.5f, halfX = 3f;
+            const float width = LandPenDefinition.Width, depth = LandPenDefinition.Length, height = LandPenDefinition.RailHeight, halfX = 3f;
             // The side fence segments fill the gap between the gate edge and the corner posts. For
             // a 4 m wide gate: opening 2, post 1, so each segment spans x = ±2..±3 around the gate
             // centre.
@@ -172,7 +172,7 @@ namespace ZalraRia.Shepherd.Runtime.Pens
                 var reg = root.AddComponent<LandPenRegistration>();
                 // Registered area is 6 x 3 x 6 centred behind the gate, starting at its base; it
                 // is taller than the 1.5 m fence so animals standing on the ground count.
-                reg.LocalBox = new Bounds(new Vector3(cx, bottom + 1.5f, cz + depth / 2f), new Vector3(width, 3f, depth));
+                reg.LocalBox = new Bounds(new Vector3(cx, bottom + 1.5f, cz + depth / 2f), new Vector3(width, LandPenDefinition.Height, depth));
                 prefab = root;
             }
             catch
@@ -213,7 +213,7 @@ namespace ZalraRia.Shepherd.Runtime.Pens
         }
         private static bool Finite(Vector3 v) => !float.IsNaN(v.x) && !float.IsInfinity(v.x) && !float.IsNaN(v.y) && !float.IsInfinity(v.y) && !float.IsNaN(v.z) && !float.IsInfinity(v.z);
         private static bool Usable(MeshFilter filter) => filter != null && filter.sharedMesh != null && filter.GetComponent<MeshRenderer>() != null && Finite(filter.sharedMesh.bounds.size) && filter.sharedMesh.bounds.size.x > 0f && filter.sharedMesh.bounds.size.y > 0f && filter.sharedMesh.bounds.size.z > 0f;
-        internal static ItemDrop dr(string name) => ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>();
+        internal static ItemDrop Item(string name) => ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>();
         private static void Member(Transform parent, MeshFilter source, Vector3 center, Vector3 direction, float length, float thickness)
         {
             Mesh mesh = source.sharedMesh;
@@ -261,9 +261,9 @@ namespace ZalraRia.Shepherd.Runtime.Pens
                 return;
             // Unknown item names are dropped instead of failing the whole recipe; the piece throws
             // only when nothing valid remains.
-            Piece.Requirement[] resources = TroughRecipe.Parse(value, name => dr(name) != null)
-                .Where(entry => dr(entry.Item) != null)
-                .Select(entry => new Piece.Requirement { m_resItem = dr(entry.Item), m_amount = entry.Amount, m_recover = true })
+            Piece.Requirement[] resources = TroughRecipe.Parse(value, name => Item(name) != null)
+                .Where(entry => Item(entry.Item) != null)
+                .Select(entry => new Piece.Requirement { m_resItem = Item(entry.Item), m_amount = entry.Amount, m_recover = true })
                 .ToArray();
             if (resources.Length == 0)
                 throw new InvalidOperationException("land pen recipe has no native materials");

@@ -105,8 +105,7 @@ public static class LoreHover
         static void Postfix(Tameable __instance, ref string __result)
         {
             if (!LoreText.Visible) return;
-            var tameable = __instance;
-            __result = LoreText.Add(__result, NativeHusbandry.Run("lore hover", () => Lore(tameable, () => Animal(tameable)), ""));
+            __result = LoreText.Add(__result, NativeHusbandry.Run("lore hover", () => Lore(__instance, () => Animal(__instance)), ""));
         }
     }
 
